@@ -1,4 +1,4 @@
-using Omegonprocam;
+using static Omegonprocam;
 using System.Collections.Generic;
 
 namespace AstroPhotoCapture.Camera

@@ -1,4 +1,4 @@
-using Omegonprocam;
+using static Omegonprocam;
 using OpenCvSharp;
 
 namespace AstroPhotoCapture.Camera

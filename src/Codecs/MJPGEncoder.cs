@@ -1,5 +1,5 @@
 using System;
-using AstroPhotoCapture.Camera.EncodingBuffer;
+using static AstroPhotoCapture.Camera.EncodingBuffer;
 using AstroPhotoCapture.Service;
 using OpenCvSharp;
 

@@ -1,4 +1,4 @@
-using AstroPhotoCapture.Camera.EncodingBuffer;
+using static AstroPhotoCapture.Camera.EncodingBuffer;
 using OpenCvSharp;
 
 namespace AstroPhotoCapture.Codecs

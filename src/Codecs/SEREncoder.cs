@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using AstroPhotoCapture.Camera;
-using AstroPhotoCapture.Camera.EncodingBuffer;
+using static AstroPhotoCapture.Camera.EncodingBuffer;
 using AstroPhotoCapture.Codecs.SER;
 using AstroPhotoCapture.Service;
 using OpenCvSharp;

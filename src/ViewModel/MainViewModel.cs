@@ -15,8 +15,8 @@ namespace AstroPhotoCapture.ViewModel
     {
         private PictureBoxConsumer _PictureBoxConsumer;
         private bool _InRoiSelectionMode;
-        private string _ImageFormat;
-        private string _VideoFormat;
+        private string _ImageFormat = ".png";
+        private string _VideoFormat = ".avi";
         private float _DestinationTemperature = 10f;
         private bool _ShowProcessStatus;
         private bool _ShowBufferStatus;
