@@ -34,6 +34,8 @@ namespace AstroPhotoCapture.View
             DataContext = vm;
             vm.TabSelection = 1;
             InitializeComponent();
+            sldPhotoExposureTime.Converter = sldVidExposureTime.Converter = ExposureTimeConverter;
+            sldPhotoExposureTime.ReverseConverter = sldVidExposureTime.ReverseConverter = ExposureTimeReverseConverter;
             LoadGeneralSettings();
             // The timer callback runs on a thread-pool thread, first at once and then every 5
             // seconds.
@@ -47,7 +49,7 @@ namespace AstroPhotoCapture.View
         private double ExposureTimeReverseConverter(double value)
         {
             double dt = 1.0;
-            if (value < 1.0) { dt = 10 * Math.Log(10); }
+            if (value < 1000.0) { dt = 10 * Math.Log(10); }
             else             { dt =  4 * Math.Log(60); }  // half-time at 60 secs.  Experiment!
             return Math.Log(value / 1000) / dt + 0.5;     // slider is ~0.0 - 1.0~
         }
@@ -358,8 +360,9 @@ namespace AstroPhotoCapture.View
 
         private void TbcMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Prevent execution on creation phase
-            if (vm.CameraDriver == null) return;
+            // Prevent execution on creation phase, and for the lists inside the tabs, whose
+            // SelectionChanged bubbles up to here.
+            if (vm.CameraDriver == null || e.OriginalSource != tbcMode) return;
             if (tbcMode.SelectedIndex == 1)
             {
                 vm.TabSelection = (int)CameraMode.VIMode;
@@ -480,9 +483,10 @@ namespace AstroPhotoCapture.View
                 {
                     vm.CameraDriver.TriggerMode();
                 }
+                // The consumer is stopped first, so the frame that ends below finishes it.
+                videoConsumer.Stop();
                 // Triggering with no handlers ends the frame that is currently exposing.
                 vm.CameraDriver.Trigger(null, null); // stop current frame
-                videoConsumer.Stop();
                 vm.ControlsEnabled = true;
             }
         }

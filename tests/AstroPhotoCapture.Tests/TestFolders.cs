@@ -1,12 +1,14 @@
 using AstroPhotoCapture.Service;
+using OpenCvSharp;
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace AstroPhotoCapture.Tests
 {
     /// <summary>
     /// Points the settings file and both capture folders at a temporary folder before a test
-    /// touches them; call Init first in every test class that saves settings or files.
+    /// touches them; call NewCaptureFolder first in every test class that saves settings or files.
     /// </summary>
     static class TestFolders
     {
@@ -16,7 +18,22 @@ namespace AstroPhotoCapture.Tests
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("HOME", Root);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+            // Under Mono the settings path's backslashes stay in the file name, so the file lands
+            // inside Root as "data\...\settings.xml".
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        }
+
+        /// <summary>
+        /// Under Mono, OpenCV's native library must load before libgdiplus, whose system libtiff
+        /// otherwise clashes with the libtiff built into OpenCV and corrupts the heap on TIFF
+        /// writes. Windows Forms then must not load GTK 2 for the desktop colours, since OpenCV
+        /// has loaded GTK 3; it reads them the KDE way instead.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void LoadOpenCvFirst()
+        {
+            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+            new Mat(1, 1, MatType.CV_8UC1).Dispose();
         }
 
         /// <summary>
@@ -30,5 +47,16 @@ namespace AstroPhotoCapture.Tests
             StorageService.Instance.VideoSaveDirectory = folder;
             return folder;
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Lets the compiler emit a module initializer on .NET Framework, which lacks this attribute.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
