@@ -54,7 +54,6 @@ namespace AstroPhotoCapture.Service
         /// </summary>
         public string generateTempFile(string directory, string extension)
         {
-            Directory.CreateDirectory(directory);
             return Path.Combine(directory, "~" + Guid.NewGuid().ToString("N") + "." + extension);
         }
 
@@ -67,11 +66,9 @@ namespace AstroPhotoCapture.Service
             return Path.Combine(directory, start.ToUniversalTime().ToString("yyyy-MM-dd_HH-mm-ss") + "_" + end.ToUniversalTime().ToString("HH-mm-ss") + "_" + suffix + extension);
         }
 
-        public string renameToFinalVideoName(string directory, string tempFile, DateTime start, DateTime end, string suffix, string extension)
+        public void renameToFinalVideoName(string directory, string tempFile, DateTime start, DateTime end, string suffix, string extension)
         {
-            var finalFile = FinalVideoName(directory, start, end, suffix, extension);
-            File.Move(tempFile, finalFile);
-            return finalFile;
+            File.Move(tempFile, FinalVideoName(directory, start, end, suffix, extension));
         }
 
         /// <summary>
