@@ -20,6 +20,7 @@ namespace AstroPhotoCapture.Camera
         BlockingCollection<EncodingBufferElement> queue;
         Thread[] threads;
         BufferWindow bufferWindow;
+        bool encodingFinished;
 
         public EncodingBuffer(Encoder encoder, BufferChangedCallback bufferChangedCallback, float memoryPercentage)
         {
@@ -153,12 +154,13 @@ namespace AstroPhotoCapture.Camera
                 encoder.Finish();
                 action.Invoke();
 
-                // The window may not exist yet if encoding finishes first. In that case the dialog
-                // that opens afterwards is not closed here.
+                // The window may not exist yet if encoding finishes first. The flag then keeps the
+                // dialog from opening at all.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     lock (this)
                     {
+                        encodingFinished = true;
                         if (bufferWindow != null)
                         {
                             bufferWindow.Close();
@@ -171,6 +173,10 @@ namespace AstroPhotoCapture.Camera
             {
                 lock (this)
                 {
+                    if (encodingFinished)
+                    {
+                        return;
+                    }
                     bufferWindow = new BufferWindow();
                     bufferWindow.CurrentValue = queue.Count;
                     bufferWindow.MaxValue = queue.Count;
