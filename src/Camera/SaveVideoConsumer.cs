@@ -279,13 +279,12 @@ namespace AstroPhotoCapture.Camera
             data.Add("Linear Gain=" + exportFrame.LinearGain.ToString("0.00"));
             data.Add("TimeStamp UTC=" + startupDate.ToUniversalTime().ToString("dd.MM.yyyy HH:mm:ss.ff"));
             data.Add("TimeStamp Local=" + startupDate.ToString("dd.MM.yyyy HH:mm:ss.ff"));
-            // This is the time from construction to the last frame, not from Start, so any waiting
-            // before Start is counted.
-            data.Add("Duration Real Time=" + (exportFrame.CreationDate.Subtract(startupDate).TotalMilliseconds / 1000).ToString("0.00") + "s");
+            // This is the time from Start to the last frame; startTime is in UTC.
+            data.Add("Duration Real Time=" + (exportFrame.CreationDate.ToUniversalTime().Subtract(startTime).TotalMilliseconds / 1000).ToString("0.00") + "s");
             data.Add("Frame Count=" + frames.Count);
             // The divisor is at least 1 second. For example, 30 frames in 0.5 s are reported as
             // 30.00 fps.
-            data.Add("Frame Rate=" + (frames.Count / Math.Max(exportFrame.CreationDate.Subtract(startupDate).TotalSeconds, 1)).ToString("0.00") + " fps");
+            data.Add("Frame Rate=" + (frames.Count / Math.Max(exportFrame.CreationDate.ToUniversalTime().Subtract(startTime).TotalSeconds, 1)).ToString("0.00") + " fps");
 
 
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
@@ -296,7 +295,7 @@ namespace AstroPhotoCapture.Camera
 
             // The log file name is built from the UTC start time and the UTC time of the last
             // frame, with the extension ".log".
-            var finalFile = StorageService.Instance.FinalVideoName(StorageService.Instance.VideoSaveDirectory, this.startupDate.ToUniversalTime(), exportFrame.CreationDate.ToUniversalTime(), suffix, ".log");
+            var finalFile = StorageService.Instance.FinalVideoName(StorageService.Instance.VideoSaveDirectory, this.startTime, exportFrame.CreationDate.ToUniversalTime(), suffix, ".log");
 
             StorageService.Instance.WriteKeyValuePairFile(finalFile, data);
         }

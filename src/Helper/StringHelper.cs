@@ -6,9 +6,9 @@ namespace AstroPhotoCapture.Helper
     {
         public static string Format(TimeSpan input)
         {
-            // Above one hour, days are folded into hours; 1 day 2 h 5 min gives "26h 5min". At or
-            // below one hour the result is minutes and seconds only.
-            if (input.TotalHours > 1)
+            // From one hour on, days are folded into hours; 1 day 2 h 5 min gives "26h 5min". Below
+            // one hour the result is minutes and seconds only.
+            if (input.TotalHours >= 1)
             {
                 return (input.Days*24 + input.Hours).ToString() + "h " + input.Minutes.ToString() + "min";
             }

@@ -183,11 +183,13 @@ namespace AstroPhotoCapture.View
         private void updateMemorySliderText()
         {
             String memText = Properties.Resources.SliderMemoryText;
-            if (vm.CameraDriver != null)
+            // Read once: the timer runs on a pool thread while a disconnect may clear the driver.
+            var cameraDriver = vm.CameraDriver;
+            if (cameraDriver != null)
             {
                 // When an ROI is applied, frames have the ROI size, so the memory estimate uses
                 // that instead of the full sensor size.
-                var imageSize = vm.CameraDriver.RoiIsApplied ? new System.Drawing.Size(vm.CameraDriver.LastAppliedRoiWidth, vm.CameraDriver.LastAppliedRoiHeight) : vm.CameraDriver.ImageSize;
+                var imageSize = cameraDriver.RoiIsApplied ? new System.Drawing.Size(cameraDriver.LastAppliedRoiWidth, cameraDriver.LastAppliedRoiHeight) : cameraDriver.ImageSize;
                 long width = imageSize.Width;
                 long height = imageSize.Height;
                 // Number of frames that fit into the buffer share: (available physical memory +
@@ -196,7 +198,7 @@ namespace AstroPhotoCapture.View
                 // 60 % gives 1200 MB. A 1920×1080 frame at 16 bit with 3 channels is about 12.4
                 // MB, so about 96 images fit.
                 int count = (int)((((long)StorageService.Instance.AvailablePhysicalMemory + Process.GetCurrentProcess().VirtualMemorySize64 - 400 * 1024 * 1024) // Reserve 400 MB
-                    * vm.CurrentMemoryPercentage / 100) / (height * width * (vm.CameraDriver.RawBits>8?2:1) * vm.CameraDriver.ChannelCount));
+                    * vm.CurrentMemoryPercentage / 100) / (height * width * (cameraDriver.RawBits>8?2:1) * cameraDriver.ChannelCount));
                 // A negative result, from a small reserve or from the int cast, is shown as 1.
                 if (count < 0) count = 1;// check for overflows
                 memText = memText + " " + Properties.Resources.SliderMemoryImageCount.Replace("{count}", count.ToString());

@@ -28,15 +28,15 @@ namespace AstroPhotoCapture.View.Converter
             {
                 return null;
             }
-            // Only the culture's percent symbol is stripped, not the Symbol property, and parsing
-            // uses the current culture.
-            text = text.TrimEnd(culture.NumberFormat.PercentSymbol.ToCharArray());
+            // The Symbol property is stripped, and parsing uses the current culture, as Convert's
+            // formatting does.
+            text = text.TrimEnd((Symbol ?? "").ToCharArray());
             double result;
             if (double.TryParse(text, out result))
             {
-                // Always divides by 100 regardless of Multiplicator, so "45" returns 0.45;
-                // unparsable text is handed back unchanged.
-                return result / 100.0;
+                // Divides by Multiplicator, so "45" returns 0.45 with 100; unparsable text is
+                // handed back unchanged.
+                return result / Multiplicator;
             }
             return value;
         }
