@@ -170,11 +170,11 @@ namespace AstroPhotoCapture.Camera
             if (obj == null)
                 return false;
 
-            var name = obj as CameraDevice;
-            if (name == null)
+            var other = obj as CameraDevice;
+            if (other == null)
                 return false;
             else
-                return cam.id == name.cam.id;
+                return cam.id == other.cam.id;
         }
 
         public bool Equals(CameraDevice p)

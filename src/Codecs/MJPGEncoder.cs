@@ -68,9 +68,9 @@ namespace AstroPhotoCapture.Codecs
 		/// </summary>
 		private double calculateScalingFactor ()
 		{
-			var bits_drstination = Math.Pow (2, 8) - 1;
-			var bits_origin = Math.Pow (2, 16) - 1;
-			return bits_drstination / bits_origin;
+			var bitsDestination = Math.Pow (2, 8) - 1;
+			var bitsOrigin = Math.Pow (2, 16) - 1;
+			return bitsDestination / bitsOrigin;
 		}
 
 		/// <summary>

@@ -54,44 +54,44 @@ namespace AstroPhotoCapture.Service
             {
                 // This ROI shares memory with the destination, so CopyTo writes into the
                 // destination directly.
-                using (Mat cbMiniPictureLeft = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
+                using (Mat destinationPart = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
                 {
-                    resizedPartToShow.CopyTo(cbMiniPictureLeft);
+                    resizedPartToShow.CopyTo(destinationPart);
                 }
             }
             else if (resizedPartToShow.Type() == MatType.CV_8UC1)
             {
-                using (Mat cbMiniPictureLeft = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
+                using (Mat destinationPart = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
                 {
-                    using (Mat gimmeRGB = resizedPartToShow.CvtColor(ColorConversionCodes.GRAY2RGB))
+                    using (Mat rgbPart = resizedPartToShow.CvtColor(ColorConversionCodes.GRAY2RGB))
                     {
-                        gimmeRGB.CopyTo(cbMiniPictureLeft);
+                        rgbPart.CopyTo(destinationPart);
                     }
                 }
             }
             else if (resizedPartToShow.Type() == MatType.CV_16UC1)
             {
-                using (Mat cbMiniPictureLeft = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
+                using (Mat destinationPart = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
                 {
                     // The image is expanded to 3 channels first and then reduced to 8 bits.
                     // DownscaleTo8Bit on a 16UC3 source yields 8UC3, which matches the
                     // destination.
-                    using (Mat gimmeRGB = resizedPartToShow.CvtColor(ColorConversionCodes.GRAY2RGB))
+                    using (Mat rgbPart = resizedPartToShow.CvtColor(ColorConversionCodes.GRAY2RGB))
                     {
-                        using (Mat eightbitMono = DownscaleTo8Bit(gimmeRGB))
+                        using (Mat eightbitMono = DownscaleTo8Bit(rgbPart))
                         {
-                            eightbitMono.CopyTo(cbMiniPictureLeft);
+                            eightbitMono.CopyTo(destinationPart);
                         }
                     }
                 }
             }
             else if (resizedPartToShow.Type() == MatType.CV_16UC3)
             {
-                using (Mat cbMiniPictureLeft = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
+                using (Mat destinationPart = new Mat(destinationImage, new Rect(offsetX, offsetY, resizedPartToShow.Width, resizedPartToShow.Height)))
                 {
                     using (Mat eightBitBuffer = DownscaleTo8Bit(resizedPartToShow))
                     {
-                        eightBitBuffer.CopyTo(cbMiniPictureLeft);
+                        eightBitBuffer.CopyTo(destinationPart);
                     }
                 }
             }
@@ -121,9 +121,9 @@ namespace AstroPhotoCapture.Service
         {
             // The factor is 255/65535, roughly 0.00389, so 65535 maps to 255 and 32768 maps to
             // about 128.
-            double destiBitDepth = Math.Pow(2, 8) - 1;
+            double destinationBitDepth = Math.Pow(2, 8) - 1;
             double sourceBitDepth = Math.Pow(2, 16) - 1;
-            double factor = destiBitDepth / sourceBitDepth;
+            double factor = destinationBitDepth / sourceBitDepth;
             return factor;
         }
     }

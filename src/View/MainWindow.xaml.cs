@@ -442,7 +442,7 @@ namespace AstroPhotoCapture.View
                 if (vm.PhotoPreviewRunning) StopPhotoPreview();
                 imageConsumer = new SaveImageSequenceConsumer(vm.SequenceImagePrefix, vm.ImageFormat,
                     PhotoFinishCallback,
-                    vm.SequenceImageCount, vm.CameraDriver, PhotoStatusCallback, vm.CameraDriver.CameraExposureTime,UpdatePufferStatus,(int)vm.CurrentMemoryPercentage);
+                    vm.SequenceImageCount, vm.CameraDriver, PhotoStatusCallback, vm.CameraDriver.CameraExposureTime,UpdateBufferStatus,(int)vm.CurrentMemoryPercentage);
                 // The sequence reads frames continuously, so the camera switches to video mode
                 // before the consumer starts.
                 vm.CameraDriver.VideoMode();
@@ -471,7 +471,7 @@ namespace AstroPhotoCapture.View
                 vm.CameraDriver.VideoMode();
                 videoConsumer = new SaveVideoConsumer(vm.SequenceImagePrefix, vm.VideoFormat,
                     VideoFinishCallback,
-                    vm.VideoLength, vm.CameraDriver, VideoStatusCallback,vm.CameraDriver.CameraExposureTime, UpdatePufferStatus, (int)vm.CurrentMemoryPercentage); 
+                    vm.VideoLength, vm.CameraDriver, VideoStatusCallback,vm.CameraDriver.CameraExposureTime, UpdateBufferStatus, (int)vm.CurrentMemoryPercentage); 
                 videoConsumer.Start();
                 vm.ShowProcessStatus = true;
                 vm.ShowBufferStatus = true;
@@ -493,7 +493,7 @@ namespace AstroPhotoCapture.View
             }
         }
 
-        private void UpdatePufferStatus(float percent)
+        private void UpdateBufferStatus(float percent)
         {
             vm.BufferStatus = percent;
         }

@@ -96,8 +96,8 @@ namespace AstroPhotoCapture.Codecs.SER
 			lock (this) {
 				file.Flush ();
 				foreach (var date in Header.FrameDateTime) {
-					var datei = BitConverter.GetBytes (date.Ticks);
-					Write (datei);
+					var dateBytes = BitConverter.GetBytes (date.Ticks);
+					Write (dateBytes);
 				}
 				file.Flush ();
 				writeHeader ();
