@@ -32,7 +32,7 @@ namespace AstroPhotoCapture.View
             // InitializeComponent, so the bindings read these values when the controls are
             // created.
             DataContext = vm;
-            vm.TabSelection = 1;
+            vm.TabSelection = (int)CameraMode.VIMode;
             InitializeComponent();
             sldPhotoExposureTime.Converter = sldVidExposureTime.Converter = ExposureTimeConverter;
             sldPhotoExposureTime.ReverseConverter = sldVidExposureTime.ReverseConverter = ExposureTimeReverseConverter;
@@ -365,7 +365,7 @@ namespace AstroPhotoCapture.View
             // Prevent execution on creation phase, and for the lists inside the tabs, whose
             // SelectionChanged bubbles up to here.
             if (vm.CameraDriver == null || e.OriginalSource != tbcMode) return;
-            if (tbcMode.SelectedIndex == 1)
+            if (tbcMode.SelectedIndex == (int)CameraMode.VIMode)
             {
                 vm.TabSelection = (int)CameraMode.VIMode;
                 SwitchToVideoMode();
@@ -623,7 +623,7 @@ namespace AstroPhotoCapture.View
                 sldVidExposureTime.Text = Properties.Resources.SliderParamExposureTimeVideoText.Replace("{fps}", fps.ToString("0"));
 
             // hide process status for short exposure times in video mode
-            if(tbcMode.SelectedIndex == 1 && vm.ShowProcessStatus && newVal < 2000)
+            if(tbcMode.SelectedIndex == (int)CameraMode.VIMode && vm.ShowProcessStatus && newVal < 2000)
             {
                 vm.ShowProcessStatus = false;
             }

@@ -476,7 +476,7 @@ namespace AstroPhotoCapture.ViewModel
                 _ExposureTimePhoto = value;
                 // Only the active tab writes to the camera. Photo is tab 0 and video is tab 1, so
                 // each tab keeps its own exposure while sharing one camera setting.
-                if (TabSelection == 0 && CameraDriver != null)
+                if (TabSelection == (int)CameraMode.POMode && CameraDriver != null)
                 {
                     CameraDriver.CameraExposureTime = value;
                 }
@@ -500,7 +500,7 @@ namespace AstroPhotoCapture.ViewModel
                     return;
 
                 _ExposureTimeVideo = value;
-                if (TabSelection == 1 && CameraDriver != null)
+                if (TabSelection == (int)CameraMode.VIMode && CameraDriver != null)
                 {
                     CameraDriver.CameraExposureTime = value;
                 }
