@@ -88,7 +88,7 @@ namespace AstroPhotoCapture.Camera
         /// </summary>
         private bool toWait()
         {
-            var mem = (memoryPercentage / 100d) <= (1 - ((float)Service.StorageService.Instance.AvailablePhysicalMemory / (float)Service.StorageService.Instance.TotalPhysicalMemory));
+            var mem = (memoryPercentage / 100d) <= (1 - ((float)Service.StorageService.Instance.AvailablePhysicalMemory / Service.StorageService.Instance.TotalPhysicalMemory));
             return queue.Count > 0 && mem;
         }
 
@@ -126,7 +126,7 @@ namespace AstroPhotoCapture.Camera
         {
             long usage = Process.GetCurrentProcess().PrivateMemorySize64;
             var memoryProcesses = (float)(Service.StorageService.Instance.TotalPhysicalMemory - Service.StorageService.Instance.AvailablePhysicalMemory) - usage;
-            var bufferMemory = ((float)Service.StorageService.Instance.TotalPhysicalMemory * memoryPercentage / 100f) - memoryProcesses;
+            var bufferMemory = (Service.StorageService.Instance.TotalPhysicalMemory * memoryPercentage / 100f) - memoryProcesses;
             var percentage = usage / bufferMemory;
 
             if (percentage > 1)

@@ -20,22 +20,19 @@ namespace AstroPhotoCapture.Service
         {
             int width = Math.Min(destinationWidth, image.Width);
             int height = Math.Min(destinationHeight, image.Height);
-            Mat part = new Mat(image, new Rect(offsetX, offsetY, width, height));
-            return part;
+            return new Mat(image, new Rect(offsetX, offsetY, width, height));
         }
 
         internal Mat CreateMatWithColor(int destinationWidth, int destinationHeight)
         {
             // Creates a dark gray 8-bit BGR canvas. Note that Mat takes rows (height) before
             // columns (width).
-            Mat mat = new Mat(destinationHeight, destinationWidth, MatType.CV_8UC3,new Scalar(64,64,64));
-            return mat;
+            return new Mat(destinationHeight, destinationWidth, MatType.CV_8UC3,new Scalar(64,64,64));
         }
 
         internal Mat Resize(Mat image, float factor)
         {
-            Mat resized = image.Resize(new OpenCvSharp.Size(0, 0), factor, factor,InterpolationFlags.Linear);
-            return resized;
+            return image.Resize(new OpenCvSharp.Size(0, 0), factor, factor,InterpolationFlags.Linear);
         }
 
         /// <summary>
@@ -123,8 +120,7 @@ namespace AstroPhotoCapture.Service
             // about 128.
             double destinationBitDepth = Math.Pow(2, 8) - 1;
             double sourceBitDepth = Math.Pow(2, 16) - 1;
-            double factor = destinationBitDepth / sourceBitDepth;
-            return factor;
+            return destinationBitDepth / sourceBitDepth;
         }
     }
 }

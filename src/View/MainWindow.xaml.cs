@@ -340,7 +340,7 @@ namespace AstroPhotoCapture.View
                 vm.ShowProcessStatus = true;
                 var timeRemaining = (total - current) / 1000;
                 vm.ProcessMessage = Properties.Resources.StatusMsgLiveView.Replace("{timeRemaining}", StringHelper.Format(TimeSpan.FromSeconds(timeRemaining)));
-                vm.ProcessStatus = Convert.ToSingle(current) / total;
+                vm.ProcessStatus = current / total;
             }
         }
 
@@ -701,7 +701,7 @@ namespace AstroPhotoCapture.View
                 // The status bar is shown only for exposures of 2 s or more.
                 vm.ShowProcessStatus = vm.CameraDriver.CameraExposureTime >= 2000;
                 vm.ProcessMessage = Properties.Resources.StatusMsgPhotoPreview.Replace("{timeRemaining}", StringHelper.Format(TimeSpan.FromSeconds(timeRemaining)));
-                vm.ProcessStatus = Convert.ToSingle(current) / total;
+                vm.ProcessStatus = current / total;
             }
             ), new BaseCameraDriver.SingleFrameFinishedEventHandler((senderObj) =>
             {

@@ -49,40 +49,27 @@ namespace AstroPhotoCapture.Codecs.SER
 			// 0.
 			lock (this) {
 				file.Seek (0, SeekOrigin.Begin);
-				var hdr1 = Encoding.ASCII.GetBytes ("LUCAM-RECORDER");
-				Write (hdr1);
-				var hdr2 = new byte[4];
-				Write (hdr2);
-				var hdr3 = BitConverter.GetBytes ((int) Header.ColorId);
-				Write (hdr3);
-				var hdr4 = BitConverter.GetBytes (0);
-				Write (hdr4);
-				var hdr5 = BitConverter.GetBytes (Header.Width);
-				var hdr6 = BitConverter.GetBytes (Header.Height);
-				Write (hdr5);
-				Write (hdr6);
-				var hdr7 = BitConverter.GetBytes (Header.PixelDepthPerLane);
-				Write (hdr7);
-				var hdr8 = BitConverter.GetBytes (Header.FrameCount);
-				Write (hdr8);
+				Write (Encoding.ASCII.GetBytes ("LUCAM-RECORDER"));
+				Write (new byte[4]);
+				Write (BitConverter.GetBytes ((int) Header.ColorId));
+				Write (BitConverter.GetBytes (0));
+				Write (BitConverter.GetBytes (Header.Width));
+				Write (BitConverter.GetBytes (Header.Height));
+				Write (BitConverter.GetBytes (Header.PixelDepthPerLane));
+				Write (BitConverter.GetBytes (Header.FrameCount));
 				// Text fields are padded with zeros to 40 bytes; CopyTo throws if a string encodes
 				// to more than 40 bytes.
-				var hdr9_1 = Encoding.ASCII.GetBytes (Header.Observer);
-				var hdr9 = new byte[40];
-				hdr9_1.CopyTo (hdr9, 0);
-				Write (hdr9);
-				var hdr10_1 = Encoding.ASCII.GetBytes (Header.Instrument);
-				var hdr10 = new byte[40];
-				hdr10_1.CopyTo (hdr10, 0);
-				Write (hdr10);
-				var hdr11_1 = Encoding.ASCII.GetBytes (Header.Telescope);
-				var hdr11 = new byte[40];
-				hdr11_1.CopyTo (hdr11, 0);
-				Write (hdr11);
-				var hdr12 = BitConverter.GetBytes (Header.DateTime.Ticks);
-				Write (hdr12);
-				var hdr13 = BitConverter.GetBytes (Header.DateTimeUTC.Ticks);
-				Write (hdr13);
+				var observer = new byte[40];
+				Encoding.ASCII.GetBytes (Header.Observer).CopyTo (observer, 0);
+				Write (observer);
+				var instrument = new byte[40];
+				Encoding.ASCII.GetBytes (Header.Instrument).CopyTo (instrument, 0);
+				Write (instrument);
+				var telescope = new byte[40];
+				Encoding.ASCII.GetBytes (Header.Telescope).CopyTo (telescope, 0);
+				Write (telescope);
+				Write (BitConverter.GetBytes (Header.DateTime.Ticks));
+				Write (BitConverter.GetBytes (Header.DateTimeUTC.Ticks));
 				file.Flush ();
 			}
 		}
@@ -96,8 +83,7 @@ namespace AstroPhotoCapture.Codecs.SER
 			lock (this) {
 				file.Flush ();
 				foreach (var date in Header.FrameDateTime) {
-					var dateBytes = BitConverter.GetBytes (date.Ticks);
-					Write (dateBytes);
+					Write (BitConverter.GetBytes (date.Ticks));
 				}
 				file.Flush ();
 				writeHeader ();
